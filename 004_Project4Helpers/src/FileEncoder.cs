@@ -1,0 +1,78 @@
+namespace Project4Helpers
+{
+    internal class FileEncoder
+    {
+        public bool OpenForRead(string fileName)
+        {
+            try
+            {
+                fs = System.IO.File.Open(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                return true;
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
+        }
+        public string ReadFile(string fileName)
+        {
+            if(OpenForRead(fileName))
+            {
+                byte[] _bytes = new byte[fs.Length];
+                int numBytesRead = fs.Read(_bytes, 0, (int)fs.Length);
+                // Base64 turns every 3 bytes into 4 characters, so a 7500-byte file gives 10000
+                // characters and is not printed below.
+                string temp = System.Convert.ToBase64String(_bytes, 0, (int)fs.Length);
+                fs.Close();
+                return temp;
+            }
+            // An unopenable file yields an empty string, which WriteFile decodes to zero bytes, so
+            // dest.txt is then created empty.
+            return "";
+        }
+        public bool OpenForWrite(string fileName)
+        {
+            try
+            {
+                fs = System.IO.File.Open(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                return true;
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
+        }
+        public bool WriteFile(string fileName, string EncodedBinary)
+        {
+            if (OpenForWrite(fileName))
+            {
+                if (EncodedBinary != null)
+                {
+                  byte[] _bytes1 = System.Convert.FromBase64String(EncodedBinary);
+                  fs.Write(_bytes1, 0, _bytes1.Length);
+                  fs.Close();
+                  return true;
+                }
+            }
+            // When the write open fails, fs still holds the closed read stream, and closing it
+            // again has no effect.
+            if (fs != null)
+                fs.Close();
+            return false;
+        }
+        [System.STAThread]
+        static void Main(string[] args)
+        {
+            FileEncoder Egress = new FileEncoder();
+            string temp = Egress.ReadFile("srce.txt");
+            if(temp.Length < 10000)
+                System.Console.Write("\n  {0}\n\n  {1}\n\n", "Encoded file contents:", temp);
+            Egress.WriteFile("dest.txt", temp);
+        }
+        /// <summary>
+        /// Shared by the open, read and write methods; each open replaces it, so only one stream is
+        /// held at a time and every path that opens it must close it.
+        /// </summary>
+        System.IO.FileStream fs = null;
+    }
+}
