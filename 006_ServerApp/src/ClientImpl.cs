@@ -209,6 +209,7 @@ namespace ServerApp
 			XmlNodeList nodes = root.ChildNodes;
 			string manifestname = null;
 			string folder = null;
+			sys.Clear(); prg.Clear(); mod.Clear(); file.Clear();
 			foreach (XmlNode node in nodes)
 			{
 				if (node.Name.CompareTo("component") == 0)

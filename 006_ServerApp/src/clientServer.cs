@@ -30,9 +30,12 @@ namespace ServerApp
 				Byte[] data = Encoding.ASCII.GetBytes(str.ToCharArray());
 				sock.Send(data, data.Length, 0);
 				Byte[] buf = new Byte[32];
-				TcpClient newSock = new TcpClient();
+				TcpClient newSock = null;
 
-				newSock.Connect("LocalHost", port);
+				//the client may start listening a little after it reads the port
+				for (int tries = 1; newSock == null; tries++)
+					try { newSock = new TcpClient("LocalHost", port); }
+					catch (SocketException) { if (tries == 20) throw; Thread.Sleep(100); }
 				Stream s = newSock.GetStream();
 				//Reading the user name
 				int count = s.Read(buf, 0, buf.Length);
@@ -220,6 +223,8 @@ namespace ServerApp
 				Byte[] tData = new Byte[1024];
 				Stream sR = tcpc.GetStream();
 				int blocksRead = sR.Read(tData, 0, tData.Length);
+				if (blocksRead == 0)
+					break;
 				lock(recvQ)
 				{
 					recvQ.Enqueue(tData);
