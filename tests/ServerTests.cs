@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using ServerApp;
 using Xunit;
 
@@ -28,15 +29,18 @@ namespace Tests
             return folder;
         }
 
-        /** waits up to five seconds for what the server does to show */
+        /** waits up to five seconds for what the server does to show, in the client's window too */
         internal static bool waitfor(Func<bool> done)
         {
             for (int i = 0; i < 100 && !done(); i++)
+            {
+                Application.DoEvents();
                 Thread.Sleep(50);
+            }
             return done();
         }
 
-        /** the handshake of JOBS.md, listening only after delay; returns the connection the server opened */
+        /** the handshake of JOBS.md, listening only after delay, up to "Connected"; returns the connection the server opened */
         static Socket handshake(TcpClient first, int delay)
         {
             byte[] buf = new byte[32];
@@ -48,6 +52,7 @@ namespace Tests
             Assert.True(accept.Wait(5000), "the server did not connect back");
             listener.Stop();
             accept.Result.Send(Encoding.ASCII.GetBytes("tester"));
+            Assert.Equal("Connected", Encoding.ASCII.GetString(buf, 0, first.GetStream().Read(buf, 0, 9)));
             return accept.Result;
         }
 
@@ -61,20 +66,24 @@ namespace Tests
         [Fact]
         public void ServerConnectsBackToAClientThatListensLate()
         {
-            TcpClient first = new TcpClient("localhost", 8085);
-            handshake(first, 500);
-            byte[] buf = new byte[9];
-            Assert.Equal("Connected", Encoding.ASCII.GetString(buf, 0, first.GetStream().Read(buf, 0, 9)));
+            handshake(new TcpClient("localhost", 8085), 500);
         }
 
         [Fact]
-        public void RecvprocEndsWhenTheClientsStreamEnds()
+        public void RecvprocQueuesWholeBlocksAndEndsWithTheClientsStream()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             TcpClient client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            Thread recvt = new Thread(new ServerRecv(listener.AcceptTcpClient()).recvproc);
+            ServerRecv recv = new ServerRecv(listener.AcceptTcpClient());
+            Thread recvt = new Thread(recv.recvproc);
             recvt.Start();
+            byte[] block = new byte[1024];
+            new Random(1).NextBytes(block);
+            client.Client.Send(block, 0, 512, SocketFlags.None);
+            Thread.Sleep(200);
+            client.Client.Send(block, 512, 512, SocketFlags.None);
+            Assert.Equal(block, recv.getfromQ());
             client.Close();
             Assert.True(recvt.Join(5000));
         }

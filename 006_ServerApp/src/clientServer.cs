@@ -225,6 +225,9 @@ namespace ServerApp
 				int blocksRead = sR.Read(tData, 0, tData.Length);
 				if (blocksRead == 0)
 					break;
+				//a block may come in parts when the client sends faster than the server reads
+				for (int n = 1; blocksRead < tData.Length && n > 0; blocksRead += n)
+					n = sR.Read(tData, blocksRead, tData.Length - blocksRead);
 				lock(recvQ)
 				{
 					recvQ.Enqueue(tData);
