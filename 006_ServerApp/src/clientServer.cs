@@ -49,12 +49,12 @@ namespace ServerApp
 				data = Encoding.ASCII.GetBytes(str.ToCharArray());
 				sock.Send(data, data.Length, 0);
 
-				ServerRecv t2 = new ServerRecv(newSock);
-				recvt = new Thread(new ThreadStart(t2.recvproc));
+				ServerRecv recv = new ServerRecv(newSock);
+				recvt = new Thread(new ThreadStart(recv.recvproc));
 				recvt.Start();
 
 				Xmlhandler xml = new Xmlhandler();
-				t2.recievingdata(xml, sock, uname);
+				recv.recievingdata(xml, sock, uname);
 			}
 			catch
 			{
@@ -222,12 +222,12 @@ namespace ServerApp
 			{
 				Byte[] tData = new Byte[1024];
 				Stream sR = tcpc.GetStream();
-				int blocksRead = sR.Read(tData, 0, tData.Length);
-				if (blocksRead == 0)
+				int bytesRead = sR.Read(tData, 0, tData.Length);
+				if (bytesRead == 0)
 					break;
 				//a block may come in parts when the client sends faster than the server reads
-				for (int n = 1; blocksRead < tData.Length && n > 0; blocksRead += n)
-					n = sR.Read(tData, blocksRead, tData.Length - blocksRead);
+				for (int n = 1; bytesRead < tData.Length && n > 0; bytesRead += n)
+					n = sR.Read(tData, bytesRead, tData.Length - bytesRead);
 				lock(recvQ)
 				{
 					recvQ.Enqueue(tData);
