@@ -28,7 +28,7 @@ namespace ServerApp
 			{
 				string str = port.ToString();
 				Byte[] data = Encoding.ASCII.GetBytes(str.ToCharArray());
-				sock.Send(data, data.Length, 0);
+				sock.Send(data, data.Length, SocketFlags.None);
 				Byte[] buf = new Byte[32];
 				TcpClient newSock = null;
 
@@ -47,7 +47,7 @@ namespace ServerApp
 
 				str = "Connected";
 				data = Encoding.ASCII.GetBytes(str.ToCharArray());
-				sock.Send(data, data.Length, 0);
+				sock.Send(data, data.Length, SocketFlags.None);
 
 				ServerRecv recv = new ServerRecv(newSock);
 				recvt = new Thread(new ThreadStart(recv.recvproc));
@@ -115,7 +115,7 @@ namespace ServerApp
 					if(sendQ.Count == 0)
 						m_EventDequeue.Reset();
 				
-					sock.Send(sR, sR.Length, 0);
+					sock.Send(sR, sR.Length, SocketFlags.None);
 				}
 			}	//while Ends
 		}	//Function Definition 
@@ -297,7 +297,7 @@ namespace ServerApp
 			}
 			catch(SocketException e)
 			{
-				if (e.ErrorCode == 10048)
+				if (e.SocketErrorCode == SocketError.AddressAlreadyInUse)
 					Console.WriteLine("Connection to this port failed ");
 			}
 			finally
