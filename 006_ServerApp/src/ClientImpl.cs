@@ -14,8 +14,7 @@ namespace ServerApp
 
 		public string viewmanifest(string s)
 		{
-			string path = searchdirpath(s);
-			return path;
+			return searchdirpath(s);
 		}
 
 		public int toint(string s)
@@ -433,9 +432,7 @@ namespace ServerApp
 		public string extract(string fullpath)
 		{
 			int pos = fullpath.LastIndexOf("\\");
-			string name = null;
-			name = fullpath.Substring(pos + 1, fullpath.Length - pos - 1);
-			return name;
+			return fullpath.Substring(pos + 1, fullpath.Length - pos - 1);
 		}
 
 		public string componenttype(string compname)

@@ -89,8 +89,7 @@ namespace ServerApp
 
 		public byte[] stringtobyte(string msg)
 		{
-			Byte[] data = Encoding.ASCII.GetBytes(msg.ToCharArray());
-			return data;
+			return Encoding.ASCII.GetBytes(msg.ToCharArray());
 		}
 
 		//This function actually does the internal work for the thread which must work seperately
@@ -243,8 +242,7 @@ namespace ServerApp
 
 		public string bytetostring(byte[] bytemsg)
 		{
-			string str = Encoding.ASCII.GetString(bytemsg);
-			return str;
+			return Encoding.ASCII.GetString(bytemsg);
 		}
 	
 		public byte[] getfromQ()
