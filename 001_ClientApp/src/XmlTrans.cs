@@ -57,8 +57,7 @@ namespace ClientApp
 
         public String refresh()
         {
-            String msg = "<?xml version='1.0'?>" + "<message>" + "<type>refresh</type>" + "</message>";
-            return msg;
+            return "<?xml version='1.0'?>" + "<message>" + "<type>refresh</type>" + "</message>";
         }
 
         /**
@@ -70,8 +69,7 @@ namespace ClientApp
         {
             // The component name is joined into the XML as it is, so a name containing '<' or '&'
             // changes the message structure.
-            String msg = "<?xml version='1.0'?>" + "<message>" + "<type>download</type>" + "<component>" + s +"</component></message>" ;
-            return msg;
+            return "<?xml version='1.0'?>" + "<message>" + "<type>download</type>" + "<component>" + s +"</component></message>";
         }
 
         /**
@@ -81,8 +79,7 @@ namespace ClientApp
 
         public String vtranslate(String s)
         {
-            String msg = "<?xml version='1.0' ?>" + "<message>" + "<type>viewmanifest</type>" + "<component>" + s + "</component></message>";
-            return msg;
+            return "<?xml version='1.0' ?>" + "<message>" + "<type>viewmanifest</type>" + "<component>" + s + "</component></message>";
         }
 
         /**
