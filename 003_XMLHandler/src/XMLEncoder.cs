@@ -36,8 +36,7 @@ namespace XMLHandler
         // Return the XML message in string format
         public string XMLToString()
         {
-            string stringRep = doc.InnerXml;
-            return stringRep;
+            return doc.InnerXml;
         }
 
         // Return the node in this class

@@ -19,7 +19,7 @@ namespace Project4Helpers
             if(OpenForRead(fileName))
             {
                 byte[] _bytes = new byte[fs.Length];
-                int numBytesRead = fs.Read(_bytes, 0, (int)fs.Length);
+                fs.Read(_bytes, 0, (int)fs.Length);
                 // Base64 turns every 3 bytes into 4 characters, so a 7500-byte file gives 10000
                 // characters and is not printed below.
                 string temp = System.Convert.ToBase64String(_bytes, 0, (int)fs.Length);

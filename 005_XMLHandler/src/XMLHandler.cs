@@ -45,8 +45,7 @@ namespace XMLHandler
 
     public String XMLToString()
     {
-      string temp = doc.InnerXml;
-      return temp;
+      return doc.InnerXml;
     }
 
     public XmlNode GetXMLNode()
