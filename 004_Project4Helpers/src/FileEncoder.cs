@@ -22,9 +22,9 @@ namespace Project4Helpers
                 fs.Read(_bytes, 0, (int)fs.Length);
                 // Base64 turns every 3 bytes into 4 characters, so a 7500-byte file gives 10000
                 // characters and is not printed below.
-                string temp = System.Convert.ToBase64String(_bytes, 0, (int)fs.Length);
+                string EncodedBinary = System.Convert.ToBase64String(_bytes, 0, (int)fs.Length);
                 fs.Close();
-                return temp;
+                return EncodedBinary;
             }
             // An unopenable file yields an empty string, which WriteFile decodes to zero bytes, so
             // dest.txt is then created empty.
@@ -48,8 +48,8 @@ namespace Project4Helpers
             {
                 if (EncodedBinary != null)
                 {
-                  byte[] _bytes1 = System.Convert.FromBase64String(EncodedBinary);
-                  fs.Write(_bytes1, 0, _bytes1.Length);
+                  byte[] _bytes = System.Convert.FromBase64String(EncodedBinary);
+                  fs.Write(_bytes, 0, _bytes.Length);
                   fs.Close();
                   return true;
                 }
@@ -63,11 +63,11 @@ namespace Project4Helpers
         [System.STAThread]
         static void Main(string[] args)
         {
-            FileEncoder Egress = new FileEncoder();
-            string temp = Egress.ReadFile("srce.txt");
-            if(temp.Length < 10000)
-                System.Console.Write("\n  {0}\n\n  {1}\n\n", "Encoded file contents:", temp);
-            Egress.WriteFile("dest.txt", temp);
+            FileEncoder encoder = new FileEncoder();
+            string EncodedBinary = encoder.ReadFile("srce.txt");
+            if(EncodedBinary.Length < 10000)
+                System.Console.Write("\n  {0}\n\n  {1}\n\n", "Encoded file contents:", EncodedBinary);
+            encoder.WriteFile("dest.txt", EncodedBinary);
         }
         /// <summary>
         /// Shared by the open, read and write methods; each open replaces it, so only one stream is
