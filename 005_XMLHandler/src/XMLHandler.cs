@@ -37,8 +37,8 @@ namespace XMLHandler
     public bool DisplayXMLMessage()
     {
       // InnerXml has no XML declaration, so the output starts directly with the root element.
-      string temp = doc.InnerXml;
-      Console.WriteLine("\nThe XML tag is {0}", temp);
+      string XMLText = doc.InnerXml;
+      Console.WriteLine("\nThe XML tag is {0}", XMLText);
       return true;
     }
     //----< return last encoded XML >---------------------------------
@@ -66,11 +66,11 @@ namespace XMLHandler
 
       // Keys and values must be strings or the casts throw; a null Payload is treated by InnerText
       // as empty text.
-      foreach (DictionaryEntry node in AttributeTable)
+      foreach (DictionaryEntry entry in AttributeTable)
       {
-        XmlAttribute temp = doc.CreateAttribute((string)node.Key);
-        temp.Value = (string)node.Value;
-        ChildNode.Attributes.Append(temp);
+        XmlAttribute Attrib = doc.CreateAttribute((string)entry.Key);
+        Attrib.Value = (string)entry.Value;
+        ChildNode.Attributes.Append(Attrib);
       }
 
       // A document holds only one root element, so a second XMLEncode call on the same encoder
