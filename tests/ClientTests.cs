@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Jobs 1 to 7: the client's window against the server started from its own Main, both in the
+    /// The client's window against the server started from its own Main, both in the
     /// server's working folder, which is the client's working folder too.
     /// </summary>
     public class ClientTests

@@ -40,7 +40,7 @@ namespace Tests
             return done();
         }
 
-        /** the handshake of JOBS.md, listening only after delay, up to "Connected"; returns the connection the server opened */
+        /** the handshake the server expects of a client, listening only after delay, up to "Connected"; returns the connection the server opened */
         static Socket handshake(TcpClient first, int delay)
         {
             byte[] buf = new byte[32];
